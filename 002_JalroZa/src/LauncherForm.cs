@@ -264,8 +264,8 @@ public class LauncherForm : Form
     private static async Task<string> ComputeFileSha256Async(string filePath)
     {
         using var sha = SHA256.Create();
-        await using var fs = File.OpenRead(filePath);
-        byte[] hash = await sha.ComputeHashAsync(fs);
+        using var fs = File.OpenRead(filePath);
+        byte[] hash = await Task.Run(() => sha.ComputeHash(fs));
         return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
     }
 
@@ -277,7 +277,7 @@ public class LauncherForm : Form
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(SmallRequestTimeoutSeconds));
 
         string raw = (
-            await _http.GetStringAsync(MinecraftChecksumUrl, cts.Token)
+            await (await _http.GetAsync(MinecraftChecksumUrl, cts.Token)).EnsureSuccessStatusCode().Content.ReadAsStringAsync()
         ).Trim();
 
         string[] parts = raw.Split([' ', '\t', '\r', '\n'], StringSplitOptions.RemoveEmptyEntries);
@@ -394,11 +394,11 @@ public class LauncherForm : Form
                 if (totalBytes.HasValue && !CheckDiskSpace(totalBytes.Value))
                     return false;
 
-                await using (Stream content = await response.Content.ReadAsStreamAsync())
+                using (Stream content = await response.Content.ReadAsStreamAsync())
                 {
                     // Open in Create mode so any partial/corrupt leftover is replaced
                     const int bufferSize = 65536;
-                    await using var file = new FileStream(
+                    using var file = new FileStream(
                         _tempZipPath, FileMode.Create, FileAccess.Write, FileShare.None,
                         bufferSize: bufferSize, useAsync: true);
 
@@ -417,7 +417,7 @@ public class LauncherForm : Form
                         int bytesRead;
                         try
                         {
-                            bytesRead = await content.ReadAsync(buffer.AsMemory(), readCts.Token);
+                            bytesRead = await content.ReadAsync(buffer, 0, buffer.Length, readCts.Token);
                         }
                         catch (OperationCanceledException)
                         {
@@ -430,14 +430,14 @@ public class LauncherForm : Form
 
                         if (bytesRead <= 0) break;
 
-                        await file.WriteAsync(buffer.AsMemory(0, bytesRead));
+                        await file.WriteAsync(buffer, 0, bytesRead);
                         downloaded += bytesRead;
 
                         if (totalBytes.HasValue)
                         {
                             int percent = (int)((downloaded * 100) / totalBytes.Value);
 
-                            Invoke(() => progressBar.Value = Math.Clamp(percent, 0, 100));
+                            Invoke(() => progressBar.Value = Math.Max(0, Math.Min(percent, 100)));
 
                             // Refresh UI about 10 times per second max for smooth ETA/Speed display and minimal UI thread load
                             if (DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() > lastUpdateTimestamp + 100 || percent >= 100)
@@ -606,7 +606,15 @@ public class LauncherForm : Form
                 progressBar.Value = 50;
             });
 
-            ZipFile.ExtractToDirectory(zipFile, destination, overwriteFiles: true);
+            using (ZipArchive zip = ZipFile.OpenRead(zipFile))
+                foreach (ZipArchiveEntry entry in zip.Entries)
+                {
+                    string target = Path.GetFullPath(Path.Combine(destination, entry.FullName));
+                    if (!target.StartsWith(Path.GetFullPath(destination) + Path.DirectorySeparatorChar))
+                        throw new IOException($"Entry {entry.FullName} lies outside the destination.");
+                    Directory.CreateDirectory(entry.Name.Length == 0 ? target : Path.GetDirectoryName(target)!);
+                    if (entry.Name.Length > 0) entry.ExtractToFile(target, overwrite: true);
+                }
 
             Invoke(() =>
             {
@@ -779,7 +787,7 @@ public class LauncherForm : Form
             updateTimestamp = currentTimestamp;
             Invoke(() =>
             {
-                progressBar.Value = Math.Clamp(percent, 0, 100);
+                progressBar.Value = Math.Max(0, Math.Min(percent, 100));
                 lblStatus.Text = $"Cleaning up... {percent}%";
             });
         }
@@ -882,7 +890,7 @@ public class LauncherForm : Form
             try
             {
                 usernameInput.Text = filtered;
-                usernameInput.SelectionStart = Math.Clamp(filteredCaret, 0, filtered.Length);
+                usernameInput.SelectionStart = Math.Max(0, Math.Min(filteredCaret, filtered.Length));
             }
             finally
             {
@@ -979,7 +987,7 @@ public class LauncherForm : Form
         }
         else
         {
-            long ramBytes = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+            long ramBytes = (long)new ComputerInfo().TotalPhysicalMemory;
             if (ramBytes >= 0)
             {
                 return (ulong)ramBytes;
@@ -1023,11 +1031,11 @@ public class LauncherForm : Form
         if (parsedRam > totalRamMb * 0.8)
         {
             int maxSafeMb = (int)(totalRamMb * 0.8);
-            _maximumRamMb = Math.Clamp(maxSafeMb, MinRamMb, MaxRamMb);
+            _maximumRamMb = Math.Max(MinRamMb, Math.Min(maxSafeMb, MaxRamMb));
         }
         else
         {
-            _maximumRamMb = Math.Clamp(parsedRam, MinRamMb, MaxRamMb);
+            _maximumRamMb = Math.Max(MinRamMb, Math.Min(parsedRam, MaxRamMb));
         }
     }
 
@@ -1182,7 +1190,7 @@ public class LauncherForm : Form
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(SmallRequestTimeoutSeconds));
 
-            _latestVersion = (await _http.GetStringAsync(LatestVersionUrl, cts.Token)).Trim();
+            _latestVersion = (await (await _http.GetAsync(LatestVersionUrl, cts.Token)).EnsureSuccessStatusCode().Content.ReadAsStringAsync()).Trim();
             RefreshUpdateButton(visible: _minecraftVersion != null);
         }
         catch (Exception ex)
