@@ -44,10 +44,11 @@ public class LauncherForm : Form
     private const int LaunchTimeoutMs = 30000;   // 30 seconds
     private const int SmallRequestTimeoutSeconds = 30;
     private const string UsernamePattern = @"^[a-zA-Z0-9_]+$";
-    private const string MinecraftZipUrl = "https://mc-server.example/dl/minecraft.zip";
-    private const string AppUpdate = "https://mc-server.example/api/app/update.xml";
-    private const string LatestVersionUrl = "https://mc-server.example/api/app/LatestMinecraftVersion.txt";
-    private const string MinecraftChecksumUrl = "https://mc-server.example/dl/MinecraftChecksum.txt";
+    private static readonly string ServerUrl = Environment.GetEnvironmentVariable("JALROZA_SERVER_URL") ?? "https://mc-server.example";
+    private static readonly string MinecraftZipUrl = ServerUrl + "/dl/minecraft.zip";
+    private static readonly string AppUpdate = ServerUrl + "/api/app/update.xml";
+    private static readonly string LatestVersionUrl = ServerUrl + "/api/app/LatestMinecraftVersion.txt";
+    private static readonly string MinecraftChecksumUrl = ServerUrl + "/dl/MinecraftChecksum.txt";
     private const string InstallMarkerFile = ".installing";
 
     // Log rotation: max 2 MB per file, keep 3 backups

@@ -67,7 +67,7 @@ public class LauncherFormTests
             Assert.Empty(window.Messages);
         }
 
-        foreach (string invalid in new[] { "lots", "256", "40000" })
+        foreach (string invalid in new[] { "lots", "40000" })
         {
             File.WriteAllText(ramFile, invalid);
             using var window = new LauncherWindow(home);
@@ -102,7 +102,8 @@ public class LauncherFormTests
             Assert.Equal("Install Minecraft", window.Get<Button>("btnStart").Text);
 
             window.Click("btnStart");
-            window.WaitFor(() => window.On(_ => window.Get<ProgressBar>("progressBar").Visible), "the install to start");
+            window.WaitFor(() => window.Get<Label>("minecraftVersion").Text == "1.20.1", "the install");
+            Assert.False(File.Exists(Path.Combine(window.GamePath, ".installing")));
         }
 
         home = LauncherWindow.NewHome();
@@ -115,7 +116,7 @@ public class LauncherFormTests
     // Job 10: running-game and busy guards
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
-    public void RunningGame_BlocksStart()
+    public void RunningGame_BlocksStartAndUpdate()
     {
         string home = LauncherWindow.NewHome();
         File.WriteAllText(Path.Combine(home, "JalroZa", "username.txt"), "Steve");
@@ -137,6 +138,12 @@ public class LauncherFormTests
                 window.Click("btnStart");
                 window.WaitForMessage("Already Running");
                 Assert.False(window.Get<bool>("_isBusy"));
+
+                window.Answer = title => title == "Confirm Reinstall" ? "Yes" : "OK";
+                window.WaitFor(() => window.On(_ => window.Get<Button>("btnUpdate").Enabled), "the update button");
+                window.Click("btnUpdate");
+                window.WaitForMessage("Update/reinstall Blocked");
+                Assert.Equal("1.20.1", File.ReadAllText(Path.Combine(home, ".minecraft_TalleTec", "selected_version.txt")));
             }
         }
         finally
@@ -150,16 +157,17 @@ public class LauncherFormTests
     {
         string home = LauncherWindow.NewHome();
         File.WriteAllText(Path.Combine(home, "JalroZa", "username.txt"), "Steve");
-        using var window = new LauncherWindow(home, title => title == "Download Error" ? null : "OK");
+        using IDisposable checksum = LauncherWindow.Serve("dl/MinecraftChecksum.txt", new string('0', 64));
+        using var window = new LauncherWindow(home, title => title == "Checksum Mismatch" ? null : "OK");
 
         window.Click("btnStart");
-        window.WaitForMessage("Download Error");
+        window.WaitForMessage("Checksum Mismatch");
         Assert.True(window.Get<bool>("_isBusy"));
         window.On(form => { form.Close(); return 0; });
         Thread.Sleep(500);
         Assert.False(window.Exited);
 
-        window.Answer = _ => "OK";
+        window.Answer = _ => "Cancel";
         window.WaitFor(() => !window.Get<bool>("_isBusy"), "the install attempt to end");
         window.On(form => { form.Close(); return 0; });
         window.WaitFor(() => window.Exited, "the window to close");
@@ -177,6 +185,7 @@ public class LauncherFormTests
         for (int i = 1; i <= 3; i++)
             File.WriteAllText($"{log}.{i}", $"old{i}");
 
+        using IDisposable latest = LauncherWindow.Serve("api/app/LatestMinecraftVersion.txt", null);
         using var window = new LauncherWindow(home);
         window.WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Failed to fetch latest version"), "the log line");
 

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Reflection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -14,6 +15,7 @@ internal sealed class LauncherWindow : IDisposable
 {
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
 
+    public static readonly string ServerRoot = StartServer();
     private static readonly Control Ui = StartUiThread();
     private static LauncherWindow? _current;
 
@@ -78,6 +80,57 @@ internal sealed class LauncherWindow : IDisposable
     public void WaitForMessage(string title) =>
         WaitFor(() => Messages.Any(message => message.StartsWith(title + ":")), "message box " + title);
 
+    // Replaces a file the server stand-in hands out (null: removes it) until disposed
+    public static IDisposable Serve(string file, string? content)
+    {
+        string path = Path.Combine(ServerRoot, file);
+        byte[]? original = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        if (content == null) File.Delete(path);
+        else File.WriteAllText(path, content);
+        return new Restore(() =>
+        {
+            if (original == null) File.Delete(path);
+            else File.WriteAllBytes(path, original);
+        });
+    }
+
+    // Starts stubs/mc-server/serve on a free port and points the launcher at it
+    private static string StartServer()
+    {
+        string dir = AppDomain.CurrentDomain.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "stubs", "mc-server", "serve")))
+            dir = Path.GetDirectoryName(dir) ?? throw new InvalidOperationException("stubs/mc-server/serve not found");
+        string serverDir = Path.Combine(dir, "stubs", "mc-server");
+
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+
+        var server = Process.Start(new ProcessStartInfo("bash", $"\"{Path.Combine(serverDir, "serve")}\" {port}")
+        {
+            UseShellExecute = false,
+            RedirectStandardError = true // its request log, read and dropped
+        })!;
+        server.BeginErrorReadLine();
+        AppDomain.CurrentDomain.DomainUnload += (_, _) => server.Kill();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => server.Kill();
+
+        string url = $"http://127.0.0.1:{port}";
+        using var http = new System.Net.WebClient();
+        for (DateTime deadline = DateTime.UtcNow.AddSeconds(60); ; Thread.Sleep(200))
+        {
+            try
+            {
+                http.DownloadString(url + "/api/app/update.xml");
+                break;
+            }
+            catch (Exception) when (DateTime.UtcNow < deadline && !server.HasExited) { }
+        }
+        Environment.SetEnvironmentVariable("JALROZA_SERVER_URL", url);
+        return Path.Combine(serverDir, "www");
+    }
+
     private static Control StartUiThread()
     {
         var ui = new TaskCompletionSource<Control>();
@@ -90,7 +143,11 @@ internal sealed class LauncherWindow : IDisposable
             timer.Start();
             ui.SetResult(control);
             while (true)
-                Application.Run(); // Application.Exit, as the launcher calls it, ends one run
+            {
+                // Application.Exit, as the launcher calls it, ends a run and drops Mono's context
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                Application.Run();
+            }
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
@@ -110,6 +167,11 @@ internal sealed class LauncherWindow : IDisposable
             if (button != null && _pressedButtons.Add(button))
                 box.BeginInvoke(new Action(button.PerformClick));
         }
+    }
+
+    private sealed class Restore(Action restore) : IDisposable
+    {
+        public void Dispose() => restore();
     }
 
     public void Dispose()
