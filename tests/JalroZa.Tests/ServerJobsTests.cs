@@ -14,6 +14,12 @@ public class ServerJobsTests
         return home;
     }
 
+    private static void InstallThroughStart(LauncherWindow window)
+    {
+        window.Click("btnStart");
+        window.WaitFor(() => window.On(_ => window.Get<Button>("btnStart").Text == "Launch" && !window.Get<bool>("_isBusy")), "the install");
+    }
+
     // ─────────────────────────────────────────────────────────────────────────
     // Job 2: self-update check
     // ─────────────────────────────────────────────────────────────────────────
@@ -77,8 +83,7 @@ public class ServerJobsTests
         File.WriteAllText(Path.Combine(home, ".minecraft_TalleTec", "leftover.txt"), "old");
         using var window = new LauncherWindow(home);
 
-        window.Click("btnStart");
-        window.WaitFor(() => window.On(_ => window.Get<Button>("btnStart").Text == "Launch" && !window.Get<bool>("_isBusy")), "the install");
+        InstallThroughStart(window);
 
         Assert.Equal("1.20.1", window.On(_ => window.Get<Label>("minecraftVersion").Text));
         Assert.True(File.Exists(Path.Combine(window.GamePath, "versions", "1.20.1", "1.20.1.json")));
@@ -123,8 +128,7 @@ public class ServerJobsTests
         using IDisposable zip = LauncherWindow.Serve("dl/minecraft.zip", null);
         using var window = new LauncherWindow(home);
 
-        window.Click("btnStart");
-        window.WaitFor(() => window.On(_ => window.Get<Button>("btnStart").Text == "Launch" && !window.Get<bool>("_isBusy")), "the install");
+        InstallThroughStart(window);
 
         Assert.True(File.Exists(Path.Combine(window.GamePath, "versions", "1.20.1", "1.20.1.jar")));
         Assert.Empty(window.Messages);
@@ -166,8 +170,7 @@ public class ServerJobsTests
         File.WriteAllText(Path.Combine(home, "JalroZa", "ram.txt"), "2048");
         using (var window = new LauncherWindow(home))
         {
-            window.Click("btnStart");
-            window.WaitFor(() => window.On(_ => window.Get<Button>("btnStart").Text == "Launch" && !window.Get<bool>("_isBusy")), "the install");
+            InstallThroughStart(window);
 
             window.Click("btnStart");
             window.WaitFor(() => window.Exited, "the launcher to exit");
