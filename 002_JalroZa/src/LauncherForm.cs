@@ -385,7 +385,9 @@ public class LauncherForm : Form
                     lblStatusSpeed.Text = string.Empty;
                 });
 
-                using HttpResponseMessage response = await _http.GetAsync(MinecraftZipUrl, HttpCompletionOption.ResponseHeadersRead);
+                // The shared client never times out: give up if no response headers arrive in time
+                using var headersCts = new CancellationTokenSource(TimeSpan.FromSeconds(SmallRequestTimeoutSeconds));
+                using HttpResponseMessage response = await _http.GetAsync(MinecraftZipUrl, HttpCompletionOption.ResponseHeadersRead, headersCts.Token);
 
                 // Ensure success status
                 response.EnsureSuccessStatusCode();

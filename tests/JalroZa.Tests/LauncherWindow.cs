@@ -77,8 +77,8 @@ internal sealed class LauncherWindow : IDisposable
         }
     }
 
-    public void WaitForMessage(string title) =>
-        WaitFor(() => Messages.Any(message => message.StartsWith(title + ":")), "message box " + title);
+    public void WaitForMessage(string title, int seconds = 30) =>
+        WaitFor(() => Messages.Any(message => message.StartsWith(title + ":")), "message box " + title, seconds);
 
     // Replaces a file the server stand-in hands out (null: removes it) until disposed
     public static IDisposable Serve(string file, string? content)

@@ -134,6 +134,27 @@ public class ServerJobsTests
         Assert.Empty(window.Messages);
     }
 
+    [Fact]
+    public void Install_ServerThatSendsNoHeaders_FailsAndFreesTheWindow()
+    {
+        string zip = Path.Combine(LauncherWindow.ServerRoot, "dl/minecraft.zip");
+        using IDisposable original = LauncherWindow.Serve("dl/minecraft.zip", null);
+        // http.server blocks opening a FIFO that has no writer, before it sends any header
+        System.Diagnostics.Process.Start("mkfifo", $"\"{zip}\"")!.WaitForExit();
+        try
+        {
+            using var window = new LauncherWindow(HomeWith(null));
+            window.Click("btnStart");
+            window.WaitForMessage("Download Error", seconds: 60);
+            window.WaitFor(() => !window.Get<bool>("_isBusy"), "the install to stop");
+        }
+        finally
+        {
+            // A writer lets the stalled request end
+            System.Diagnostics.Process.Start("bash", $"-c 'exec 3<>\"{zip}\"; rm \"{zip}\"'")!.WaitForExit();
+        }
+    }
+
     // ─────────────────────────────────────────────────────────────────────────
     // Job 6: update / reinstall
     // ─────────────────────────────────────────────────────────────────────────
