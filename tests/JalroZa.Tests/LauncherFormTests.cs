@@ -5,7 +5,7 @@ namespace JalroZa.Tests;
 public class LauncherFormTests
 {
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 1: start the launcher
+    // Start the launcher
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Window_ShowsLauncherVersionAndInstallState()
@@ -27,7 +27,7 @@ public class LauncherFormTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 4: username entry
+    // Username entry
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Username_IsFilteredCheckedSavedAndRestored()
@@ -54,7 +54,7 @@ public class LauncherFormTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 8: RAM setting
+    // RAM setting
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void RamSetting_IsWrittenResetOrLowered()
@@ -87,7 +87,7 @@ public class LauncherFormTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 9: interrupted install
+    // Interrupted install
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void InterruptedInstall_IsTreatedAsNotInstalled()
@@ -113,7 +113,7 @@ public class LauncherFormTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 10: running-game and busy guards
+    // Running-game and busy guards
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void RunningGame_BlocksStartAndUpdate()
@@ -174,7 +174,7 @@ public class LauncherFormTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 11: log
+    // Log
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Log_IsAppendedAndRotatedPastTwoMegabytes()

@@ -6,7 +6,7 @@ namespace JalroZa.Tests;
 public class ModLoaderJsonTests
 {
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 12: mod-loader JSON context
+    // Mod-loader JSON context
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Context_ReadsAndWritesLoaderListsAndLiteLoaderDocuments()

@@ -21,7 +21,7 @@ public class ServerJobsTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 2: self-update check
+    // Self-update check
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void SelfUpdate_NewerVersionIsDownloadedAndTheLauncherExits()
@@ -38,7 +38,7 @@ public class ServerJobsTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 3: latest version / update button
+    // Latest version / update button
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void UpdateButton_ComparesInstalledWithLatestVersion()
@@ -74,7 +74,7 @@ public class ServerJobsTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 5: install Minecraft, and the checks it rests on
+    // Install Minecraft, and the checks it rests on
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Install_DownloadsVerifiesAndExtractsIntoACleanGameFolder()
@@ -156,7 +156,7 @@ public class ServerJobsTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 6: update / reinstall
+    // Update / reinstall
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Update_AsksFirstThenReinstalls()
@@ -182,7 +182,7 @@ public class ServerJobsTests
     }
 
     // ─────────────────────────────────────────────────────────────────────────
-    // Job 7: launch Minecraft
+    // Launch Minecraft
     // ─────────────────────────────────────────────────────────────────────────
     [Fact]
     public void Launch_StartsTheInstalledVersionAndExits()
