@@ -46,7 +46,7 @@ public class LauncherForm : Form
     private const string UsernamePattern = @"^[a-zA-Z0-9_]+$";
     private static readonly string ServerUrl = Environment.GetEnvironmentVariable("JALROZA_SERVER_URL") ?? "https://mc-server.example";
     private static readonly string MinecraftZipUrl = ServerUrl + "/dl/minecraft.zip";
-    private static readonly string AppUpdate = ServerUrl + "/api/app/update.xml";
+    private static readonly string AppUpdateUrl = ServerUrl + "/api/app/update.xml";
     private static readonly string LatestVersionUrl = ServerUrl + "/api/app/LatestMinecraftVersion.txt";
     private static readonly string MinecraftChecksumUrl = ServerUrl + "/dl/MinecraftChecksum.txt";
     private const string InstallMarkerFile = ".installing";
@@ -72,7 +72,7 @@ public class LauncherForm : Form
     private string? _latestVersion;     // isolated from _minecraftVersion
     private bool _isBusy;
     private int _maximumRamMb = DefaultRamMb;
-    private string? Version;
+    private string? _launcherVersion;
 
     // ─────────────────────────────────────────────────────────────────────────
     // Controls
@@ -131,12 +131,12 @@ public class LauncherForm : Form
         AutoUpdater.SetOwner(this);
         AutoUpdater.TopMost = true;
         AutoUpdater.Icon = Icon?.ToBitmap();
-        AutoUpdater.Start(AppUpdate);
+        AutoUpdater.Start(AppUpdateUrl);
 
         Version? version = Assembly.GetExecutingAssembly().GetName().Version;
-        Version = (version != null) ? version.ToString() : null;
+        _launcherVersion = (version != null) ? version.ToString() : null;
 
-        LauncherVersion.Text = Version != null ? $"V{Version}" : string.Empty;
+        LauncherVersion.Text = _launcherVersion != null ? $"V{_launcherVersion}" : string.Empty;
 
         usernameInput.MaxLength = 16;
         AcceptButton = btnStart;
@@ -836,7 +836,7 @@ public class LauncherForm : Form
                     MaximumRamMb = _maximumRamMb,
                     ServerIp = "play.mc-server.example",
                     ServerPort = 25565,
-                    VersionType = $"TalleTec{(Version != null ? $" {Version}" : string.Empty)}"
+                    VersionType = $"TalleTec{(_launcherVersion != null ? $" {_launcherVersion}" : string.Empty)}"
                 },
                 cts.Token);
 
