@@ -26,7 +26,7 @@ public class LauncherForm : Form
     // ─────────────────────────────────────────────────────────────────────────
     // Static compiled regex instances (avoids re-compilation on each call)
     // ─────────────────────────────────────────────────────────────────────────
-    private static readonly Regex UsernameRegex = new(@"^[a-zA-Z0-9_]+$", RegexOptions.Compiled);
+    private static readonly Regex UsernameRegex = new(UsernamePattern, RegexOptions.Compiled);
     private static readonly Regex InvalidCharRegex = new(@"[^a-zA-Z0-9_]", RegexOptions.Compiled);
 
     private static readonly HttpClient _http = new()
