@@ -133,8 +133,7 @@ public class LauncherForm : Form
         AutoUpdater.Icon = Icon?.ToBitmap();
         AutoUpdater.Start(AppUpdateUrl);
 
-        Version? version = Assembly.GetExecutingAssembly().GetName().Version;
-        _launcherVersion = (version != null) ? version.ToString() : null;
+        _launcherVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString();
 
         LauncherVersion.Text = _launcherVersion != null ? $"V{_launcherVersion}" : string.Empty;
 
@@ -447,8 +446,7 @@ public class LauncherForm : Form
                             {
                                 lastUpdateTimestamp = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
-                                TimeSpan elapsed = sw.Elapsed;
-                                double seconds = elapsed.TotalSeconds;
+                                double seconds = sw.Elapsed.TotalSeconds;
                                 // Prevent division by zero
                                 double speed = seconds > 0 ? downloaded / seconds : 0;
 
@@ -650,8 +648,7 @@ public class LauncherForm : Form
         // Positive signal: version file must exist and contain a non-empty value
         if (!File.Exists(_versionFilePath)) return true;
 
-        string? content;
-        if (!TryReadAllText(_versionFilePath, out content)) return true;
+        if (!TryReadAllText(_versionFilePath, out string? content)) return true;
         return string.IsNullOrWhiteSpace(content);
     }
 
@@ -901,8 +898,7 @@ public class LauncherForm : Form
             }
         }
 
-        string currentText = usernameInput.Text;
-        btnStart.Enabled = !_isBusy && currentText.Length is >= 3 and <= 16;
+        btnStart.Enabled = !_isBusy && usernameInput.Text.Length is >= 3 and <= 16;
         btnUpdate.Enabled = !_isBusy && btnUpdate.Visible;
     }
 
@@ -985,8 +981,7 @@ public class LauncherForm : Form
     {
         if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
         {
-            var computerInfo = new ComputerInfo();
-            return computerInfo.TotalPhysicalMemory;
+            return new ComputerInfo().TotalPhysicalMemory;
         }
         else
         {
@@ -1022,7 +1017,7 @@ public class LauncherForm : Form
         {
             // Distinguish between an invalid value and a valid-but-out-of-range number
             // so the user's error message is accurate.
-            string reason = int.TryParse(trimmed, out int outOfRange)
+            string reason = int.TryParse(trimmed, out _)
                 ? $"The RAM value {trimmed} MB in ram.txt is out of the allowed range ({MinRamMb}–{MaxRamMb} MB)."
                 : $"The value \"{trimmed}\" in ram.txt is not a valid number.";
             ResetRamToDefault(reason);
@@ -1134,8 +1129,7 @@ public class LauncherForm : Form
         _isBusy = busy;
 
         usernameInput.Enabled = !busy;
-        int currentLen = usernameInput.Text.Length;
-        btnStart.Enabled = !busy && currentLen is >= 3 and <= 16;
+        btnStart.Enabled = !busy && usernameInput.Text.Length is >= 3 and <= 16;
         btnUpdate.Enabled = !busy && btnUpdate.Visible;
 
         btnStart.Text = busy && !showProgress
